@@ -33,7 +33,12 @@ val() {
     [ -f "$f" ] && tr '\n' ' ' < "$f" | grep -o "<value name=\"$2\" type=\"[a-z]*\">[^<]*" | sed 's/.*">//; s/&quot;/"/g'
 }
 has() { [[ $boxes == *"$1"* ]]; }
-removed() { [ ! -e "$T" ] && [ ! -e "$R/classes/rangerconverter.menu" ] && [ ! -e "$R/classes/rangerconverter.videomenu" ] && [ ! -e "$R/classes/rangerconverter.audiomenu" ] && [ ! -e "$R/classes/systemfileassociations/.jpg/shell/rangerconverter" ] && [ ! -e "$R/classes/systemfileassociations/.mp3/shell/rangerconverter" ] && [ ! -e "$R/microsoft/windows/currentversion/uninstall/rangerconverter" ] && [ ! -e "$R/rangerconverter" ] && [ ! -s "$HOME/.appx-packages" ]; }
+removed() {
+    local p
+    for p in "$T" "$R"/classes/rangerconverter.{menu,videomenu,audiomenu} "$R"/classes/systemfileassociations/.{jpg,mp3}/shell/rangerconverter \
+        "$R/microsoft/windows/currentversion/uninstall/rangerconverter" "$R/rangerconverter"; do [ ! -e "$p" ] || return 1; done
+    [ ! -s "$HOME/.appx-packages" ]
+}
 set_language() { mkdir -p "$R/rangerconverter" && echo "<values><value name=\"Language\" type=\"string\">$1</value></values>" > "$R/rangerconverter/values.xml"; }
 package() { printf 'RenveLor.RangerConverter\t%s\t%s\n' "$T/RangerConverter.msix" "$T"; }
 
@@ -74,8 +79,7 @@ test_setup_uninstall_cancel_then_confirm() {
 }
 test_extracted_uninstall_silent() {
     run "" "$root/build/setup.exe" /silent; set_language en
-    cp "$T/uninstall.exe" "$HOME/uninstall.exe"
-    run "" "$HOME/uninstall.exe" /silent
+    run "" "$T/uninstall.exe" /silent
     [ $rc = 0 ] && [ -z "$boxes" ] && removed
 }
 test_uninstall_from_target_restarts_from_temp() {
@@ -126,6 +130,6 @@ for t in ${*:-$(declare -F | awk '$3 ~ /^test_/ {print $3}')}; do
     unset -f on_box; rm -f "$trusted"
     if $t; then passed=$((passed + 1)); echo "ok   $t"; else failed=$((failed + 1)); echo "FAIL $t (exit $rc)"; fi
 done
-[ -n "$KEEP" ] || rm -rf "$base"
+rm -rf "$base"
 echo "$passed passed, $failed failed"
 [ $failed = 0 ]
