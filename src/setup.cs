@@ -208,7 +208,7 @@ internal static class Setup
         si.StandardErrorEncoding = System.Text.Encoding.UTF8;
         using (Process p = Process.Start(si))
         {
-            p.StandardOutput.ReadToEnd();
+            p.BeginOutputReadLine();
             string error = p.StandardError.ReadToEnd();
             p.WaitForExit();
             return p.ExitCode == 0 ? null : (error.Trim().Length > 0 ? error.Trim() : "code " + p.ExitCode);

@@ -121,7 +121,10 @@ test_failing_add_package() {
     on_box() { [[ $boxes != *"must trust"* ]] || echo broken > "$T/RangerConverter.msix"; }
     run "Return Return Return" "$root/build/setup.exe"
     [ $rc = 0 ] && has "Could not enable the new Windows 11 menu:
-Add-AppxPackage: package not found or not readable: $T/RangerConverter.msix" && [ ! -s "$HOME/.appx-packages" ]
+Add-AppxPackage: package not found or not readable: $T/RangerConverter.msix" && [ ! -s "$HOME/.appx-packages" ] || return 1
+    mkdir "$HOME/bin"; printf '#!/bin/bash\nyes "Add-AppxPackage: failed" | head -c 70000 >&2; exit 1\n' > "$HOME/bin/powershell.exe"
+    chmod +x "$HOME/bin/powershell.exe"; PATH="$HOME/bin:$PATH" run "" "$root/build/setup.exe" /silent
+    [ $rc = 0 ]
 }
 
 for t in ${*:-$(declare -F | awk '$3 ~ /^test_/ {print $3}')}; do
