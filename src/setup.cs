@@ -205,7 +205,7 @@ internal static class Setup
         si.CreateNoWindow = true;
         si.RedirectStandardError = true;
         si.RedirectStandardOutput = true;
-        si.StandardErrorEncoding = System.Text.Encoding.UTF8;
+        si.StandardErrorEncoding = Encoding.UTF8;
         using (Process p = Process.Start(si))
         {
             p.BeginOutputReadLine();
