@@ -404,8 +404,8 @@ internal static class Setup
     static void RestartFromTemp(bool silent)
     {
         // The fixed temp name is overwritten on each run. The copy gets "/uninstall" explicitly
-        // because it may still carry no payload check result of its own, and "/wait" with this
-        // process id so it deletes the folder only after this process has exited.
+        // so that it uninstalls even when it carries the payload, and "/wait" with this process
+        // id so it deletes the folder only after this process has exited.
         string temp = Path.Combine(Path.GetTempPath(), "rc_uninstall.exe");
         File.Copy(Application.ExecutablePath, temp, true);
         Process.Start(new ProcessStartInfo(temp, "/uninstall /wait " + Process.GetCurrentProcess().Id + (silent ? " /silent" : "")) { UseShellExecute = false, WorkingDirectory = Path.GetTempPath() });
